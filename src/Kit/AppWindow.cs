@@ -168,6 +168,14 @@ namespace LanmeLio.Kit
             Relayout();
         }
 
+        /// <summary>Wheel messages go to the focused control and end up here: they scroll the cards.</summary>
+        protected override void OnMouseWheel(MouseEventArgs e)
+        {
+            base.OnMouseWheel(e);
+            Point p = content.AutoScrollPosition;
+            content.AutoScrollPosition = new Point(-p.X, -p.Y - e.Delta * T.S(40) / 120);
+        }
+
         protected override void OnFormClosed(FormClosedEventArgs e)
         {
             closed = true;

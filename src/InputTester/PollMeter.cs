@@ -78,10 +78,11 @@ namespace LanmeLio.InputTester
             history.RemoveAll(h => h <= last - HistoryMs);
 
             JitterMs = Jitter();
-            int first = (int)((history[0] - (last - HistoryMs)) / SlotMs);
-            double[] slots = new double[40 - Math.Min(39, first)];
+            // Slot 39 ends with the latest report; each slot covers (end - 100 ms, end].
+            int first = 39 - (int)((last - history[0]) / SlotMs);
+            double[] slots = new double[40 - first];
             foreach (double h in history)
-                slots[Math.Min(39, (int)((h - (last - HistoryMs)) / SlotMs)) - (40 - slots.Length)] += 1000 / SlotMs;
+                slots[39 - (int)((last - h) / SlotMs) - first] += 1000 / SlotMs;
             for (int i = 0; i < slots.Length; i++)
                 if (slots[i] == 0) slots[i] = double.NaN;
             Recent = slots;

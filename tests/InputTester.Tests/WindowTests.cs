@@ -1,0 +1,124 @@
+using System;
+using System.Linq;
+using System.Reflection;
+using System.Windows.Forms;
+using LanmeLio.Kit;
+using Xunit;
+
+// The windows share one X display and one active form: tests run one at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
+namespace LanmeLio.InputTester.Tests
+{
+    /// <summary>The jobs as the program joins them: Program.Main's arguments, MainWindow's message
+    /// filter and the cards' own message handling. They need a display with a window manager.</summary>
+    public class WindowTests
+    {
+        static WindowTests() { AppInfo.Init("Tester", "input", "1.0"); }
+
+        // Opens the window as Program.Main does and waits until it is active and ready.
+        private static MainWindow Open(params string[] args)
+        {
+            MainWindow w = new MainWindow(KitProgram.HasFlag(args, "--demo"), KitProgram.Option(args, "--layout"));
+            w.Show();
+            DateTime end = DateTime.Now.AddSeconds(10);
+            while (DateTime.Now < end && (Form.ActiveForm != w || Get<bool>(w, "collecting")))
+            {
+                w.Activate();
+                Application.DoEvents();
+            }
+            Assert.Same(w, Form.ActiveForm);
+            return w;
+        }
+
+        private static T Get<T>(object o, string field)
+        {
+            return (T)o.GetType().GetField(field, BindingFlags.NonPublic | BindingFlags.Instance).GetValue(o);
+        }
+
+        private static Message Key(MainWindow w, int msg, int vk)
+        {
+            return Message.Create(w.Handle, msg, (IntPtr)vk, (IntPtr)(msg == 0x100 ? 1 : unchecked((int)0xC0000001)));
+        }
+
+        private static bool Filter(MainWindow w, Message m) { return w.PreFilterMessage(ref m); }
+
+        [Fact]
+        public void KeysTypedInTheWindowAreCountedOnceAndReleased()
+        {
+            using (MainWindow w = Open())
+            {
+                Assert.True(Filter(w, Key(w, 0x100, 0x45)));   // E down
+                Filter(w, Key(w, 0x100, 0x45));                 // auto-repeat
+                Filter(w, Key(w, 0x100, 0x10));                 // Shift down, E still held
+                KeyboardState keys = Get<KeyboardState>(w, "keys");
+                Assert.Equal(2, keys.MaxHeld);
+                Filter(w, Key(w, 0x101, 0x45));
+                Filter(w, Key(w, 0x101, 0x10));
+                Assert.Equal(1, keys.Stat(0x12).Presses);
+                Assert.True(keys.IsTested(0x2A));
+                Assert.Empty(keys.Held);
+                Assert.Equal(0x2A, keys.LastKey);
+            }
+        }
+
+        [Fact]
+        public void ClicksInTheMouseBoxCountAndAFastSecondClickIsADouble()
+        {
+            using (MainWindow w = Open())
+            {
+                MouseButtonsCard card = Get<MouseButtonsCard>(w, "buttons");
+                MethodInfo wndProc = typeof(Control).GetMethod("WndProc", BindingFlags.NonPublic | BindingFlags.Instance);
+                Action<int, int> send = (msg, y) => wndProc.Invoke(card, new object[] { Message.Create(card.Handle, msg, IntPtr.Zero, (IntPtr)((y << 16) | 60)) });
+                send(0x201, 120);
+                send(0x202, 120);
+                send(0x201, 120);
+                send(0x202, 120);
+                send(0x204, 5);   // a right press above the box does not count
+                ButtonStat left = Get<MouseState>(w, "mouse").Buttons[0];
+                Assert.Equal(2, left.Presses);
+                Assert.Equal(1, left.Doubles);
+                Assert.False(left.Held);
+                Assert.Equal(0, Get<MouseState>(w, "mouse").Buttons[1].Presses);
+            }
+        }
+
+        [Fact]
+        public void TheLayoutOptionChoosesTheBoard()
+        {
+            using (MainWindow w = Open("--layout", "tkl-iso"))
+            {
+                KeyLayout board = Get<KeyboardCard>(w, "keyboard").BoardLayout;
+                Assert.Equal(BoardSize.Tkl, board.Size);
+                Assert.True(board.Iso);
+            }
+        }
+
+        [Fact]
+        public void ThePickerSwitchesTheBoard()
+        {
+            using (MainWindow w = Open())
+            {
+                KeyboardCard card = Get<KeyboardCard>(w, "keyboard");
+                card.LayoutPicked(BoardSize.Laptop, false);
+                Assert.Equal("Laptop ANSI", card.BoardLayout.Title);
+                Assert.False(card.BoardLayout.Contains(348));
+            }
+        }
+
+        [Fact]
+        public void TheDemoShowsSampleResultsAndIgnoresTyping()
+        {
+            using (MainWindow w = Open("--demo"))
+            {
+                KeyboardState keys = Get<KeyboardState>(w, "keys");
+                Assert.Equal(0x12, keys.Chattering[0].Key);
+                Assert.False(keys.IsTested(0x41));
+                Filter(w, Key(w, 0x100, 0x76));
+                Assert.False(keys.IsTested(0x41));
+                Assert.Equal(1600, Math.Round(Get<DragMeter>(w, "drag").Dpi / 50) * 50);
+                Assert.Equal(1000, Get<MouseState>(w, "mouse").Poll.ClassHz);
+            }
+        }
+    }
+}

@@ -31,7 +31,7 @@ namespace LanmeLio.Kit
             StartPosition = FormStartPosition.CenterScreen;
             MinimumSize = new Size(T.S(420), T.S(320));
 
-            content = new DoubleBufferedPanel { Dock = DockStyle.Fill, AutoScroll = true, BackColor = Palette.Page };
+            content = new CardArea { Dock = DockStyle.Fill, AutoScroll = true, BackColor = Palette.Page };
             loading = new Label
             {
                 Text = "Loading…", AutoSize = true, Font = T.Body, ForeColor = Palette.Muted,
@@ -168,7 +168,8 @@ namespace LanmeLio.Kit
             Relayout();
         }
 
-        /// <summary>Wheel messages go to the focused control and end up here: they scroll the cards.</summary>
+        /// <summary>Wheel messages go to the focused control and end up here, past the card area
+        /// that leaves them alone: they scroll the cards by the same step wherever the focus is.</summary>
         protected override void OnMouseWheel(MouseEventArgs e)
         {
             base.OnMouseWheel(e);
@@ -188,9 +189,12 @@ namespace LanmeLio.Kit
             base.Dispose(disposing);
         }
 
-        private sealed class DoubleBufferedPanel : Panel
+        private sealed class CardArea : Panel
         {
-            public DoubleBufferedPanel() { DoubleBuffered = true; }
+            public CardArea() { DoubleBuffered = true; }
+
+            // Passed on to the window, which scrolls.
+            protected override void OnMouseWheel(MouseEventArgs e) { }
         }
 
         private sealed class Header : Panel

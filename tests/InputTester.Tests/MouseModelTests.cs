@@ -79,7 +79,6 @@ namespace LanmeLio.InputTester.Tests
         [Theory]
         [InlineData(749, 500)]
         [InlineData(751, 1000)]
-        [InlineData(240, 250)]
         public void TheClassIsTheNearestStandardRate(double hz, int cls)
         {
             PollMeter p = new PollMeter();

@@ -4,15 +4,34 @@ using System.Linq;
 
 namespace LanmeLio.InputTester
 {
-    /// <summary>What happened to one key.</summary>
-    internal sealed class KeyStat
+    /// <summary>Presses of one key or button, and those that came too soon after the one before.</summary>
+    internal abstract class PressStat
     {
         public int Presses { get; set; }
-        /// <summary>Presses that came less than KeyboardState.ChatterMs after the one before.</summary>
-        public int Chatter { get; set; }
-        /// <summary>The shortest gap between two presses that counted as chatter.</summary>
+        /// <summary>The shortest gap between two presses that counted as too soon.</summary>
         public double MinGapMs { get; set; }
         public double LastDown { get; set; }
+        protected int TooSoon { get; set; }
+
+        /// <summary>Counts a press at t; one less than limitMs after the previous press is too soon.</summary>
+        public void Press(double t, double limitMs)
+        {
+            double gap = t - LastDown;
+            if (Presses > 0 && gap < limitMs)
+            {
+                MinGapMs = TooSoon == 0 ? gap : Math.Min(MinGapMs, gap);
+                TooSoon++;
+            }
+            Presses++;
+            LastDown = t;
+        }
+    }
+
+    /// <summary>What happened to one key.</summary>
+    internal sealed class KeyStat : PressStat
+    {
+        /// <summary>Presses that came less than KeyboardState.ChatterMs after the one before.</summary>
+        public int Chatter { get { return TooSoon; } set { TooSoon = value; } }
     }
 
     /// <summary>The keyboard test: presses per key id, the keys held now and the rollover.</summary>
@@ -52,14 +71,7 @@ namespace LanmeLio.InputTester
             if (!Held.Add(id)) return false;
             KeyStat s = Stat(id);
             if (s == null) Keys[id] = s = new KeyStat();
-            double gap = t - s.LastDown;
-            if (s.Presses > 0 && gap < ChatterMs)
-            {
-                s.MinGapMs = s.Chatter == 0 ? gap : Math.Min(s.MinGapMs, gap);
-                s.Chatter++;
-            }
-            s.Presses++;
-            s.LastDown = t;
+            s.Press(t, ChatterMs);
             TotalPresses++;
             LastKey = id;
             MaxHeld = Math.Max(MaxHeld, Held.Count);

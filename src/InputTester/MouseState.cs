@@ -5,14 +5,11 @@ using System.Linq;
 namespace LanmeLio.InputTester
 {
     /// <summary>What happened to one mouse button.</summary>
-    internal sealed class ButtonStat
+    internal sealed class ButtonStat : PressStat
     {
         public bool Held { get; set; }
-        public int Presses { get; set; }
         /// <summary>Presses that came less than MouseState.DoubleMs after the one before.</summary>
-        public int Doubles { get; set; }
-        public double MinGapMs { get; set; }
-        public double LastDown { get; set; }
+        public int Doubles { get { return TooSoon; } set { TooSoon = value; } }
     }
 
     /// <summary>The mouse test: presses per button, wheel notches and skips, tilts and the
@@ -50,14 +47,7 @@ namespace LanmeLio.InputTester
         public void Down(MouseButton2 button, double t)
         {
             ButtonStat s = Buttons[(int)button];
-            double gap = t - s.LastDown;
-            if (s.Presses > 0 && gap < DoubleMs)
-            {
-                s.MinGapMs = s.Doubles == 0 ? gap : Math.Min(s.MinGapMs, gap);
-                s.Doubles++;
-            }
-            s.Presses++;
-            s.LastDown = t;
+            s.Press(t, DoubleMs);
             s.Held = true;
         }
 

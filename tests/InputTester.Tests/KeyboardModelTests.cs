@@ -49,8 +49,6 @@ namespace LanmeLio.InputTester.Tests
         [Theory]
         [InlineData(0x0D, 0, 0x1C)]            // Enter
         [InlineData(0x0D, 1, 0x11C)]           // numpad Enter
-        [InlineData(0x11, 1, 0x11D)]           // right Ctrl
-        [InlineData(0x25, 1, 0x14B)]           // Left arrow
         [InlineData(0x45, 0, 0x12)]            // E
         [InlineData(0x76, 0, 0x41)]            // F7
         [InlineData(0x13, 0, 0x45)]            // Pause

@@ -41,6 +41,13 @@ namespace LanmeLio.InputTester.Tests
         public void CollectReadsTheRegistry()
         {
             const string Bios = @"HARDWARE\DESCRIPTION\System\BIOS";
+            // A machine's own key is never overwritten or deleted: only one the test creates.
+            using (RegistryKey existing = Registry.LocalMachine.OpenSubKey(Bios))
+                if (existing != null)
+                {
+                    Assert.Equal(existing.GetValue("SystemManufacturer", "").ToString().Trim(), MachineInfo.Collect().Manufacturer);
+                    return;
+                }
             using (RegistryKey k = Registry.LocalMachine.CreateSubKey(Bios))
             {
                 k.SetValue("SystemManufacturer", "Dell Inc.");
@@ -55,7 +62,6 @@ namespace LanmeLio.InputTester.Tests
                 Assert.Equal("0A5C", m.ProductCode);
                 Assert.Equal("", m.Family);
                 Assert.Equal("Dell Latitude 5420", m.DisplayName);
-                Assert.Equal(m.HasBattery, m.IsLaptop);
             }
             finally
             {

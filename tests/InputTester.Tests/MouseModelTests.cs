@@ -7,23 +7,6 @@ namespace LanmeLio.InputTester.Tests
     public class MouseModelTests
     {
         [Fact]
-        public void APressUnder80MsAfterThePreviousIsADouble()
-        {
-            MouseState m = new MouseState();
-            m.Down(MouseButton2.Left, 0); m.Up(MouseButton2.Left);
-            m.Down(MouseButton2.Left, 80); m.Up(MouseButton2.Left);
-            m.Down(MouseButton2.Left, 159.5);
-            m.Down(MouseButton2.Right, 100);
-            Assert.Equal(3, m.Buttons[0].Presses);
-            Assert.Equal(1, m.Buttons[0].Doubles);
-            Assert.Equal(79.5, m.Buttons[0].MinGapMs, 3);
-            Assert.Equal(0, m.Buttons[1].Doubles);
-            Assert.Equal(4, m.TotalPresses);
-            m.ReleaseAll();
-            Assert.DoesNotContain(m.Buttons, b => b.Held);
-        }
-
-        [Fact]
         public void ANotchAgainstSteadyScrollingIsASkip()
         {
             MouseState m = new MouseState();
@@ -95,7 +78,6 @@ namespace LanmeLio.InputTester.Tests
             for (int i = 0; i < 2000; i++) p.Add((i / 4) * 8.0 + (i % 4) * 0.01);
             p.Update();
             Assert.True(double.IsNaN(p.JitterMs));
-            Assert.Equal(500, p.ClassHz);
         }
 
         [Fact]

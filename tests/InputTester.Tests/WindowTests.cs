@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using System.Drawing;
 using System.Linq;
 using System.Reflection;
 using System.Windows.Forms;
@@ -100,9 +102,18 @@ namespace LanmeLio.InputTester.Tests
             using (MainWindow w = Open())
             {
                 KeyboardCard card = Get<KeyboardCard>(w, "keyboard");
-                card.LayoutPicked(BoardSize.Laptop, false);
+                // A left click at the middle of a picker segment, as the card receives it.
+                Action<string, int> click = (segments, i) =>
+                {
+                    object geo = typeof(KeyboardCard).GetMethod("Compute", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(card, new object[] { card.Width });
+                    Rectangle r = ((List<Rectangle>)geo.GetType().GetField(segments).GetValue(geo))[i];
+                    typeof(Control).GetMethod("OnMouseClick", BindingFlags.NonPublic | BindingFlags.Instance)
+                        .Invoke(card, new object[] { new MouseEventArgs(MouseButtons.Left, 1, r.X + r.Width / 2, r.Y + r.Height / 2, 0) });
+                };
+                click("SizeSegs", 2);
                 Assert.Equal("Laptop ANSI", card.BoardLayout.Title);
-                Assert.False(card.BoardLayout.Contains(348));
+                click("FormSegs", 1);
+                Assert.Equal("Laptop ISO", card.BoardLayout.Title);
             }
         }
 

@@ -60,8 +60,11 @@ static pthread_mutex_t lock = PTHREAD_MUTEX_INITIALIZER;
 static pthread_t reader;
 static volatile int reading;
 static int xiOpcode, wantMouse, wantKeyboard;
-static Window target;
+static Window target, lastFocus;
+static int focusOurs;
 static Atom postAtom;
+/* Per X device id: 0 not asked yet, 1 relative, 2 absolute. */
+static unsigned char deviceModes[256];
 
 /* Keys whose Linux code is not their set-1 make code, by their id in Keys2 (+0x100 for E0). */
 static const unsigned short OtherKeys[][2] = {
@@ -98,13 +101,17 @@ static int keyReport(int keycode, int release, RAWKEYBOARD *k)
 /* Whether the device's X valuator is absolute, as for a tablet or a VM pointer. */
 static int absolute(Display *d, int device)
 {
-    int n, i, abs = 0;
-    XIDeviceInfo *info = XIQueryDevice(d, device, &n);
+    int n, i;
+    unsigned char *mode = &deviceModes[device & 0xFF];
+    XIDeviceInfo *info;
+    if (*mode) return *mode == 2;
+    info = XIQueryDevice(d, device, &n);
+    *mode = 1;
     for (i = 0; info && i < info->num_classes; i++)
-        if (info->classes[i]->type == XIValuatorClass && ((XIValuatorClassInfo *)info->classes[i])->number == 0)
-            abs = ((XIValuatorClassInfo *)info->classes[i])->mode == XIModeAbsolute;
+        if (info->classes[i]->type == XIValuatorClass && ((XIValuatorClassInfo *)info->classes[i])->number == 0
+            && ((XIValuatorClassInfo *)info->classes[i])->mode == XIModeAbsolute) *mode = 2;
     if (info) XIFreeDeviceInfo(info);
-    return abs;
+    return *mode == 2;
 }
 
 /* RAWINPUT for an X raw event; 0 for one that the registered devices don't report. */
@@ -143,23 +150,21 @@ static int report(Display *d, int type, XIRawEvent *e, RAWINPUT *r)
  * or one of its ancestors below the root. Asked again only when the focus window changes. */
 static int focused(Display *d)
 {
-    static Window last = None;
-    static int ours;
     Window focus, w = target, root, parent, *kids;
     unsigned int n;
     int revert;
     XGetInputFocus(d, &focus, &revert);
-    if (focus == last) return ours;
-    last = focus;
-    ours = 0;
-    while (!ours && XQueryTree(d, w, &root, &parent, &kids, &n))
+    if (focus == lastFocus) return focusOurs;
+    lastFocus = focus;
+    focusOurs = 0;
+    while (!focusOurs && XQueryTree(d, w, &root, &parent, &kids, &n))
     {
         if (kids) XFree(kids);
-        ours = w == focus;
+        focusOurs = w == focus;
         if (parent == root) break;
         w = parent;
     }
-    return ours;
+    return focusOurs;
 }
 
 static void post(Display *d, const RAWINPUT *r)
@@ -211,6 +216,7 @@ BOOL RegisterRawInputDevices(const RAWINPUTDEVICE *devices, UINT count, UINT siz
     Display *d;
     UINT i;
     if (size != sizeof *devices) return 0;
+    if (reading) { reading = 0; pthread_join(reader, NULL); }
     for (i = 0; i < count; i++)
     {
         int add = !(devices[i].Flags & RIDEV_REMOVE);
@@ -219,7 +225,8 @@ BOOL RegisterRawInputDevices(const RAWINPUTDEVICE *devices, UINT count, UINT siz
         if (devices[i].Usage == 6) wantKeyboard = add;
         if (add) target = (Window)devices[i].Target;
     }
-    if (reading) { reading = 0; pthread_join(reader, NULL); }
+    lastFocus = focusOurs = 0;
+    memset(deviceModes, 0, sizeof deviceModes);
     if (!wantMouse && !wantKeyboard) return 1;
     if (!(d = XOpenDisplay(NULL))) return 0;
     if (!XQueryExtension(d, "XInputExtension", &xiOpcode, &event, &error) || XIQueryVersion(d, &major, &minor) != Success)

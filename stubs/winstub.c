@@ -4,8 +4,8 @@
  * machine's X server:
  * - raw input: a thread reads X Input 2 raw events on a Display connection of its own and posts
  *   WM_INPUT to the registered window (Mono turns a _SWF_PostMessageAtom ClientMessage into a
- *   posted message) while the X input focus is in that window's top-level window;
- *   GetRawInputData hands over the stored report;
+ *   posted message) while the X input focus is in that window's top-level window, a left press
+ *   before its button message as on Windows; GetRawInputData hands over the stored report;
  * - the keyboard layout: the layout named in the root window's _XKB_RULES_NAMES for the current
  *   XKB group, and each key's character from its keysym (libxkbcommon names the character);
  * - the power status, read from /sys/class/power_supply. */
@@ -198,6 +198,8 @@ static void *readRaw(void *arg)
     {
         if (!XPending(d)) { poll(&p, 1, 100); continue; }
         XNextEvent(d, &e);
+        /* The left press that the grab held back goes on to the window after its WM_INPUT. */
+        if (e.type == ButtonPress) { XAllowEvents(d, ReplayPointer, CurrentTime); XFlush(d); continue; }
         if (e.xcookie.type != GenericEvent || e.xcookie.extension != xiOpcode || !XGetEventData(d, &e.xcookie)) continue;
         if (report(d, e.xcookie.evtype, e.xcookie.data, &r) && focused(d)) post(d, &r);
         XFreeEventData(d, &e.xcookie);
@@ -241,6 +243,10 @@ BOOL RegisterRawInputDevices(const RAWINPUTDEVICE *devices, UINT count, UINT siz
     XISetMask(bits, XI_RawKeyPress);
     XISetMask(bits, XI_RawKeyRelease);
     XISelectEvents(d, DefaultRootWindow(d), &mask, 1);
+    /* On Windows, WM_INPUT comes before the button message of the same press. X hands both out
+     * at once, so a passive grab holds the left press back until its report is posted. */
+    if (wantMouse)
+        XGrabButton(d, Button1, AnyModifier, target, True, ButtonPressMask | ButtonReleaseMask, GrabModeSync, GrabModeAsync, None, None);
     XFlush(d);
     reading = 1;
     if (pthread_create(&reader, NULL, readRaw, d) == 0) return 1;

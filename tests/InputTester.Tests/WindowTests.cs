@@ -3,6 +3,8 @@ using System.Collections.Generic;
 using System.Drawing;
 using System.Linq;
 using System.Reflection;
+using System.Runtime.InteropServices;
+using System.Threading;
 using System.Windows.Forms;
 using LanmeLio.Kit;
 using Xunit;
@@ -13,7 +15,8 @@ using Xunit;
 namespace LanmeLio.InputTester.Tests
 {
     /// <summary>The jobs as the program joins them: Program.Main's arguments, MainWindow's message
-    /// filter and the cards' own message handling. They need a display with a window manager.</summary>
+    /// filter, raw input and the cards' own message handling. They need a display with a window
+    /// manager, and XTest (libxtst6) for the raw input.</summary>
     public class WindowTests
     {
         static WindowTests() { AppInfo.Init("Tester", "input", "1.0"); }
@@ -44,6 +47,27 @@ namespace LanmeLio.InputTester.Tests
         }
 
         private static bool Filter(MainWindow w, Message m) { return w.PreFilterMessage(ref m); }
+
+        // Input made on the X server with XTest, as a mouse and a keyboard make it.
+        [DllImport("libX11.so.6")] private static extern IntPtr XOpenDisplay(string name);
+        [DllImport("libX11.so.6")] private static extern int XCloseDisplay(IntPtr display);
+        [DllImport("libX11.so.6")] private static extern int XFlush(IntPtr display);
+        [DllImport("libXtst.so.6")] private static extern int XTestFakeMotionEvent(IntPtr display, int screen, int x, int y, ulong delay);
+        [DllImport("libXtst.so.6")] private static extern int XTestFakeRelativeMotionEvent(IntPtr display, int dx, int dy, ulong delay);
+        [DllImport("libXtst.so.6")] private static extern int XTestFakeButtonEvent(IntPtr display, int button, bool press, ulong delay);
+        [DllImport("libXtst.so.6")] private static extern int XTestFakeKeyEvent(IntPtr display, int keycode, bool press, ulong delay);
+
+        // Makes the input on a connection of its own while the window handles its messages, then
+        // lets the window's 150 ms tick run.
+        private static void Input(Action<IntPtr> make)
+        {
+            IntPtr d = XOpenDisplay(null);
+            Thread t = new Thread(() => make(d));
+            t.Start();
+            while (t.IsAlive) Application.DoEvents();
+            for (DateTime end = DateTime.Now.AddMilliseconds(400); DateTime.Now < end;) Application.DoEvents();
+            XCloseDisplay(d);
+        }
 
         [Fact]
         public void KeysTypedInTheWindowAreCountedOnceAndReleased()
@@ -82,6 +106,49 @@ namespace LanmeLio.InputTester.Tests
                 Assert.Equal(1, left.Doubles);
                 Assert.False(left.Held);
                 Assert.Equal(0, Get<MouseState>(w, "mouse").Buttons[1].Presses);
+            }
+        }
+
+        [Fact]
+        public void RawKeysLightTheirOwnKeysAndNoneStaysHeld()
+        {
+            using (MainWindow w = Open())
+            {
+                // X keycodes of E, Enter, Num Enter, Home and Left. The first key may come through
+                // the key messages before its raw report.
+                Input(d =>
+                {
+                    foreach (int key in new[] { 26, 36, 104, 110, 113 })
+                        foreach (bool press in new[] { true, false }) { XTestFakeKeyEvent(d, key, press, 0); XFlush(d); Thread.Sleep(50); }
+                });
+                KeyboardState keys = Get<KeyboardState>(w, "keys");
+                Assert.Equal(new[] { 0x1C, 0x147, 0x14B, 0x11C }, new[] { 0x1C, 0x147, 0x14B, 0x11C }.Where(keys.IsTested));
+                Assert.Empty(keys.Held);
+            }
+        }
+
+        [Fact]
+        public void RawMotionOverThePadMeasuresTheRateAndADragTheDpi()
+        {
+            using (MainWindow w = Open())
+            {
+                PollingCard pad = Get<PollingCard>(w, "polling");
+                ((ScrollableControl)pad.Parent).ScrollControlIntoView(pad);
+                System.Drawing.Point start = pad.PointToScreen(new System.Drawing.Point(pad.Pad + 40, pad.Pad + pad.TitleHeight + 40));
+                Input(d =>
+                {
+                    XTestFakeMotionEvent(d, -1, start.X, start.Y, 0);
+                    for (int i = 0; i < 2500; i++) { XTestFakeRelativeMotionEvent(d, i % 20 < 10 ? 3 : -3, 0, 0); XFlush(d); Thread.Sleep(1); }
+                    XTestFakeButtonEvent(d, 1, true, 0);
+                    XFlush(d);
+                    Thread.Sleep(200);
+                    for (int i = 0; i < 200; i++) { XTestFakeRelativeMotionEvent(d, 5, 0, 0); XFlush(d); Thread.Sleep(1); }
+                    Thread.Sleep(200);
+                    XTestFakeButtonEvent(d, 1, false, 0);
+                    XFlush(d);
+                });
+                Assert.True(Get<MouseState>(w, "mouse").Poll.HasResult);
+                Assert.Equal(1000, Get<DragMeter>(w, "drag").LastCounts);
             }
         }
 

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Diagnostics;
 using System.Drawing;
 using System.Linq;
 using System.Reflection;
@@ -16,7 +17,7 @@ namespace LanmeLio.InputTester.Tests
 {
     /// <summary>The jobs as the program joins them: Program.Main's arguments, MainWindow's message
     /// filter, raw input and the cards' own message handling. They need a display with a window
-    /// manager, and XTest (libxtst6) for the raw input.</summary>
+    /// manager, XTest (libxtst6) for the raw input and setxkbmap for the layout.</summary>
     public class WindowTests
     {
         static WindowTests() { AppInfo.Init("Tester", "input", "1.0"); }
@@ -160,6 +161,28 @@ namespace LanmeLio.InputTester.Tests
                 KeyLayout board = Get<KeyboardCard>(w, "keyboard").BoardLayout;
                 Assert.Equal(BoardSize.Tkl, board.Size);
                 Assert.True(board.Iso);
+            }
+        }
+
+        [Fact]
+        public void TheDisplaysKeyboardLayoutGivesTheBoardAndItsLegends()
+        {
+            Action<string> layout = name => Process.Start(new ProcessStartInfo("setxkbmap", "-layout " + name) { UseShellExecute = false }).WaitForExit();
+            layout("de");
+            try
+            {
+                using (MainWindow w = Open())
+                {
+                    KeyLayout board = Get<KeyboardCard>(w, "keyboard").BoardLayout;
+                    Assert.True(board.Iso);
+                    // Z and Y swapped, a letter of its own, and the dead keys' accents.
+                    Assert.Equal(new[] { "Z", "Y", "ß", "Ü", "^", "´" },
+                                 new[] { 0x15, 0x2C, 0x0C, 0x1A, 0x29, 0x0D }.Select(id => board.Keys.Single(k => k.Id == id).Label));
+                }
+            }
+            finally
+            {
+                layout("us");
             }
         }
 

@@ -123,7 +123,8 @@ namespace LanmeLio.InputTester.Tests
                         foreach (bool press in new[] { true, false }) { XTestFakeKeyEvent(d, key, press, 0); XFlush(d); Thread.Sleep(50); }
                 });
                 KeyboardState keys = Get<KeyboardState>(w, "keys");
-                Assert.Equal(new[] { 0x1C, 0x147, 0x14B, 0x11C }, new[] { 0x1C, 0x147, 0x14B, 0x11C }.Where(keys.IsTested));
+                int[] own = { 0x1C, 0x147, 0x14B, 0x11C };
+                Assert.Equal(own, own.Where(keys.IsTested));
                 Assert.Empty(keys.Held);
             }
         }

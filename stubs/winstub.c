@@ -5,7 +5,8 @@
  * - raw input: a thread reads X Input 2 raw events on a Display connection of its own and posts
  *   WM_INPUT to the registered window (Mono turns a _SWF_PostMessageAtom ClientMessage into a
  *   posted message) while the X input focus is in that window's top-level window, a left press
- *   before its button message as on Windows; GetRawInputData hands over the stored report;
+ *   and each key press before its button or key message as on Windows; GetRawInputData hands over
+ *   the stored report;
  * - the keyboard layout: the layout named in the root window's _XKB_RULES_NAMES for the current
  *   XKB group, and each key's character from its keysym (libxkbcommon names the character);
  * - the power status, read from /sys/class/power_supply. */
@@ -146,24 +147,27 @@ static int report(Display *d, int type, XIRawEvent *e, RAWINPUT *r)
     return 1;
 }
 
+/* The window's parent; 0 for a top-level window, whose parent is the root. */
+static Window parentOf(Display *d, Window w)
+{
+    Window root, parent = 0, *kids;
+    unsigned int n;
+    if (!XQueryTree(d, w, &root, &parent, &kids, &n)) return 0;
+    if (kids) XFree(kids);
+    return parent == root ? 0 : parent;
+}
+
 /* Whether the X input focus is in the target's top-level window: the focus window is the target
  * or one of its ancestors below the root. Asked again only when the focus window changes. */
 static int focused(Display *d)
 {
-    Window focus, w = target, root, parent, *kids;
-    unsigned int n;
+    Window focus, w;
     int revert;
     XGetInputFocus(d, &focus, &revert);
     if (focus == lastFocus) return focusOurs;
     lastFocus = focus;
     focusOurs = 0;
-    while (!focusOurs && XQueryTree(d, w, &root, &parent, &kids, &n))
-    {
-        if (kids) XFree(kids);
-        focusOurs = w == focus;
-        if (parent == root) break;
-        w = parent;
-    }
+    for (w = target; w && !focusOurs; w = parentOf(d, w)) focusOurs = w == focus;
     return focusOurs;
 }
 
@@ -198,8 +202,13 @@ static void *readRaw(void *arg)
     {
         if (!XPending(d)) { poll(&p, 1, 100); continue; }
         XNextEvent(d, &e);
-        /* The left press that the grab held back goes on to the window after its WM_INPUT. */
-        if (e.type == ButtonPress) { XAllowEvents(d, ReplayPointer, CurrentTime); XFlush(d); continue; }
+        /* The left press or key press that a grab held back goes on to the window after its WM_INPUT. */
+        if (e.type == ButtonPress || e.type == KeyPress)
+        {
+            XAllowEvents(d, e.type == KeyPress ? ReplayKeyboard : ReplayPointer, CurrentTime);
+            XFlush(d);
+            continue;
+        }
         if (e.xcookie.type != GenericEvent || e.xcookie.extension != xiOpcode || !XGetEventData(d, &e.xcookie)) continue;
         if (report(d, e.xcookie.evtype, e.xcookie.data, &r) && focused(d)) post(d, &r);
         XFreeEventData(d, &e.xcookie);
@@ -216,6 +225,7 @@ BOOL RegisterRawInputDevices(const RAWINPUTDEVICE *devices, UINT count, UINT siz
     XIEventMask mask = { XIAllMasterDevices, sizeof bits, bits };
     int event, error, major = 2, minor = 2;
     Display *d;
+    Window top, parent;
     UINT i;
     if (size != sizeof *devices) return 0;
     if (reading) { reading = 0; pthread_join(reader, NULL); }
@@ -243,10 +253,14 @@ BOOL RegisterRawInputDevices(const RAWINPUTDEVICE *devices, UINT count, UINT siz
     XISetMask(bits, XI_RawKeyPress);
     XISetMask(bits, XI_RawKeyRelease);
     XISelectEvents(d, DefaultRootWindow(d), &mask, 1);
-    /* On Windows, WM_INPUT comes before the button message of the same press. X hands both out
-     * at once, so a passive grab holds the left press back until its report is posted. */
+    /* On Windows, WM_INPUT comes before the button or key message of the same press. X hands both
+     * out at once, so passive grabs hold the left press and each key press back until its report
+     * is posted. A key grab takes effect where the focus is in the grab window, so it is on the
+     * target's top-level window, which holds the focus. */
     if (wantMouse)
         XGrabButton(d, Button1, AnyModifier, target, True, ButtonPressMask | ButtonReleaseMask, GrabModeSync, GrabModeAsync, None, None);
+    for (top = target; (parent = parentOf(d, top)); top = parent) {}
+    if (wantKeyboard) XGrabKey(d, AnyKey, AnyModifier, top, True, GrabModeAsync, GrabModeSync);
     XFlush(d);
     reading = 1;
     if (pthread_create(&reader, NULL, readRaw, d) == 0) return 1;

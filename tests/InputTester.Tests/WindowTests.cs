@@ -115,16 +115,17 @@ namespace LanmeLio.InputTester.Tests
         {
             using (MainWindow w = Open())
             {
-                // X keycodes of E, Enter, Num Enter, Home and Left. The first key may come through
-                // the key messages before its raw report.
+                // X keycodes of Enter, as the first key typed, Home, Left and E. None lights its
+                // numpad twin: Num Enter, Num 7 or Num 4.
                 Input(d =>
                 {
-                    foreach (int key in new[] { 26, 36, 104, 110, 113 })
+                    foreach (int key in new[] { 36, 110, 113, 26 })
                         foreach (bool press in new[] { true, false }) { XTestFakeKeyEvent(d, key, press, 0); XFlush(d); Thread.Sleep(50); }
                 });
                 KeyboardState keys = Get<KeyboardState>(w, "keys");
-                int[] own = { 0x1C, 0x147, 0x14B, 0x11C };
+                int[] own = { 0x1C, 0x147, 0x14B, 0x12 }, twins = { 0x11C, 0x47, 0x4B };
                 Assert.Equal(own, own.Where(keys.IsTested));
+                Assert.DoesNotContain(twins, keys.IsTested);
                 Assert.Empty(keys.Held);
             }
         }

@@ -259,8 +259,11 @@ BOOL RegisterRawInputDevices(const RAWINPUTDEVICE *devices, UINT count, UINT siz
      * target's top-level window, which holds the focus. */
     if (wantMouse)
         XGrabButton(d, Button1, AnyModifier, target, True, ButtonPressMask | ButtonReleaseMask, GrabModeSync, GrabModeAsync, None, None);
-    for (top = target; (parent = parentOf(d, top)); top = parent) {}
-    if (wantKeyboard) XGrabKey(d, AnyKey, AnyModifier, top, True, GrabModeAsync, GrabModeSync);
+    if (wantKeyboard)
+    {
+        for (top = target; (parent = parentOf(d, top)); top = parent) {}
+        XGrabKey(d, AnyKey, AnyModifier, top, True, GrabModeAsync, GrabModeSync);
+    }
     XFlush(d);
     reading = 1;
     if (pthread_create(&reader, NULL, readRaw, d) == 0) return 1;

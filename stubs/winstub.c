@@ -429,6 +429,9 @@ BOOL GetSystemPowerStatus(SYSTEM_POWER_STATUS *s)
         }
         else if (strcmp(type, "Battery") == 0)
         {
+            /* A wireless mouse's or keyboard's own battery (scope Device) is no system battery. */
+            readLine(e->d_name, "scope", value, sizeof value);
+            if (strcmp(value, "Device") == 0) continue;
             readLine(e->d_name, "capacity", value, sizeof value);
             if (sscanf(value, "%d", &percent) != 1) { s->BatteryFlag = 255; continue; }
             s->BatteryLifePercent = (unsigned char)percent;

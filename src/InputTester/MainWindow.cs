@@ -491,7 +491,7 @@ namespace LanmeLio.InputTester
             dirty = true;
         }
 
-        private void OnMouseButton(MouseButton2 b, bool down)
+        private void OnMouseButton(MouseButton b, bool down)
         {
             if (demo) return;
             if (down) mouse.Down(b, Clock.Now);

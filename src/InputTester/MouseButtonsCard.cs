@@ -31,7 +31,7 @@ namespace LanmeLio.InputTester
 
     internal sealed class MouseButtonsCard : CardBase
     {
-        public Action<MouseButton2, bool> ButtonEvent { get; set; }
+        public Action<MouseButton, bool> ButtonEvent { get; set; }
 
         private MouseState state = new MouseState();
         private readonly Timer flash = new Timer();
@@ -103,32 +103,32 @@ namespace LanmeLio.InputTester
                 // left of or above the card negative. For example, an lParam whose low word is
                 // 0x0010 and high word is 0xFFF6 gives (16, -10).
                 Point pt = new Point((int)(short)(lp & 0xFFFF), (int)(short)((lp >> 16) & 0xFFFF));
-                MouseButton2 b; bool down, up; int xb;
+                MouseButton b; bool down, up; int xb;
                 switch (msg)
                 {
                     // Double-click messages count as presses, so the second click of a
                     // double-click is not lost.
-                    case 0x201: case 0x203: b = MouseButton2.Left; down = true; up = false; break;
-                    case 0x202: b = MouseButton2.Left; down = false; up = true; break;
-                    case 0x204: case 0x206: b = MouseButton2.Right; down = true; up = false; break;
-                    case 0x205: b = MouseButton2.Right; down = false; up = true; break;
-                    case 0x207: case 0x209: b = MouseButton2.Middle; down = true; up = false; break;
-                    case 0x208: b = MouseButton2.Middle; down = false; up = true; break;
+                    case 0x201: case 0x203: b = MouseButton.Left; down = true; up = false; break;
+                    case 0x202: b = MouseButton.Left; down = false; up = true; break;
+                    case 0x204: case 0x206: b = MouseButton.Right; down = true; up = false; break;
+                    case 0x205: b = MouseButton.Right; down = false; up = true; break;
+                    case 0x207: case 0x209: b = MouseButton.Middle; down = true; up = false; break;
+                    case 0x208: b = MouseButton.Middle; down = false; up = true; break;
                     default:
                         // The high word of wParam is 1 for XBUTTON1 (Back) and 2 for XBUTTON2
                         // (Forward). Any other value is treated as Back.
                         xb = (int)((m.WParam.ToInt64() >> 16) & 0xFFFF);
-                        b = xb == 2 ? MouseButton2.Forward : MouseButton2.Back;
+                        b = xb == 2 ? MouseButton.Forward : MouseButton.Back;
                         down = msg != 0x20C; up = !down;
                         // On a release naming neither side button, Forward is released here and
                         // Back below, so neither stays shown as held.
-                        if (up && xb != 1 && xb != 2 && ButtonEvent != null) ButtonEvent(MouseButton2.Forward, false);
+                        if (up && xb != 1 && xb != 2 && ButtonEvent != null) ButtonEvent(MouseButton.Forward, false);
                         break;
                 }
                 // With swapped buttons Windows reports the logical button, and swapping back
                 // records the physical one.
-                if (SystemInformation.MouseButtonsSwapped && (b == MouseButton2.Left || b == MouseButton2.Right))
-                    b = b == MouseButton2.Left ? MouseButton2.Right : MouseButton2.Left;
+                if (SystemInformation.MouseButtonsSwapped && (b == MouseButton.Left || b == MouseButton.Right))
+                    b = b == MouseButton.Left ? MouseButton.Right : MouseButton.Left;
                 // Presses count only inside the marked box, but releases always pass through.
                 // Otherwise a button released outside the box would stay held.
                 if (ButtonEvent != null && ((down && Zone(Width).Contains(pt)) || up)) ButtonEvent(b, down);

@@ -21,7 +21,7 @@ namespace LanmeLio.InputTester
         /// <summary>A notch against the scrolling counts as a skip only within this time.</summary>
         public const double SkipWindowMs = 250;
 
-        /// <summary>In MouseButton2's order.</summary>
+        /// <summary>In MouseButton's order.</summary>
         public static readonly string[] Names = { "Left", "Right", "Middle", "Back", "Forward" };
 
         // The last two wheel notches: their direction and time.
@@ -44,14 +44,14 @@ namespace LanmeLio.InputTester
 
         /// <summary>Counts a press, and a double where the button's previous press was less than
         /// DoubleMs earlier.</summary>
-        public void Down(MouseButton2 button, double t)
+        public void Down(MouseButton button, double t)
         {
             ButtonStat s = Buttons[(int)button];
             s.Press(t, DoubleMs);
             s.Held = true;
         }
 
-        public void Up(MouseButton2 button) { Buttons[(int)button].Held = false; }
+        public void Up(MouseButton button) { Buttons[(int)button].Held = false; }
 
         /// <summary>One notch per 120 of delta, at least one; positive is up. A notch whose
         /// neighbours both go the other way within SkipWindowMs is a skip.</summary>

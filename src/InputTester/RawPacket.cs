@@ -1,6 +1,6 @@
 namespace LanmeLio.InputTester
 {
-    internal enum MouseButton2 { Left, Right, Middle, Back, Forward }
+    internal enum MouseButton { Left, Right, Middle, Back, Forward }
 
     // One raw input report, keyboard or mouse.
     internal struct RawPacket

@@ -67,7 +67,7 @@ static Atom postAtom;
 /* Per X device id: 0 not asked yet, 1 relative, 2 absolute. */
 static unsigned char deviceModes[256];
 
-/* Keys whose Linux code is not their set-1 make code, by their id in Keys2 (+0x100 for E0). */
+/* Keys whose Linux code is not their set-1 make code, by their id in KeyTable (+0x100 for E0). */
 static const unsigned short OtherKeys[][2] = {
     { KEY_KPENTER, 0x11C }, { KEY_RIGHTCTRL, 0x11D }, { KEY_KPSLASH, 0x135 }, { KEY_SYSRQ, 0x137 },
     { KEY_RIGHTALT, 0x138 }, { KEY_HOME, 0x147 }, { KEY_UP, 0x148 }, { KEY_PAGEUP, 0x149 },

@@ -3,7 +3,7 @@ using System.Linq;
 
 namespace LanmeLio.InputTester
 {
-    /// <summary>One keyboard board from Keys2.Build: its keys and its size in key units.</summary>
+    /// <summary>One keyboard board from KeyTable.Build: its keys and its size in key units.</summary>
     internal sealed class KeyLayout
     {
         private readonly HashSet<int> ids;

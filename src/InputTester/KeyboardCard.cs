@@ -197,7 +197,7 @@ namespace LanmeLio.InputTester
         private string ExtrasText()
         {
             List<int> extras = Extras();
-            return "Other keys Windows saw: " + string.Join(" · ", extras.Select(id => Keys2.ExtraName(id)).ToArray());
+            return "Other keys Windows saw: " + string.Join(" · ", extras.Select(id => KeyTable.ExtraName(id)).ToArray());
         }
 
         public override int MeasureHeight(int width)
@@ -345,7 +345,7 @@ namespace LanmeLio.InputTester
             int tested = layout == null ? 0 : layout.Testable.Count(k => state.IsTested(k.Id));
             int total = layout == null ? 0 : layout.TestableCount;
             // A negative LastKey means nothing has been pressed yet.
-            string last = state.LastKey < 0 ? "—" : Keys2.NameOf(state.LastKey, labels);
+            string last = state.LastKey < 0 ? "—" : KeyTable.NameOf(state.LastKey, labels);
             string line = "Tested " + tested + " of " + total +
                           "   ·   Held now " + state.Held.Count +
                           "   ·   Most at once " + state.MaxHeld +
@@ -527,7 +527,7 @@ namespace LanmeLio.InputTester
         private string KeyTip(KeyDef k)
         {
             if (k.Shape == KeyShape.Fn) return "Fn is handled by the keyboard itself and never reaches Windows.";
-            string name = Keys2.NameOf(k.Id, labels);
+            string name = KeyTable.NameOf(k.Id, labels);
             KeyStat st = state.Stat(k.Id);
             // A stat with zero presses reads the same as no stat.
             if (st == null || st.Presses == 0) return name + ": not pressed yet";

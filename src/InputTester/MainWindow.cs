@@ -313,8 +313,8 @@ namespace LanmeLio.InputTester
         {
             IntPtr hkl = InputNative.GetKeyboardLayout(0);
             string lang;
-            bool isIso = Keys2.GuessIso(hkl, out lang);
-            labels = Keys2.LocalLabels(hkl);
+            bool isIso = KeyTable.GuessIso(hkl, out lang);
+            labels = KeyTable.LocalLabels(hkl);
             // An explicit user pick keeps its ISO choice when the input language changes.
             if (!userPicked) iso = isIso;
             detectedText = (isIso ? "ISO" : "ANSI") + " layout guessed from " + (lang ?? "your input language");
@@ -324,7 +324,7 @@ namespace LanmeLio.InputTester
 
         private void ApplyLayout(bool relayout)
         {
-            layout = Keys2.Build(size, iso, labels);
+            layout = KeyTable.Build(size, iso, labels);
             keyboard.SetLayout(layout, labels);
             // The "guessed from" hint appears only while the guess is actually in use.
             keyboard.DetectedText = (userPicked || demo) ? null : detectedText;
@@ -409,7 +409,7 @@ namespace LanmeLio.InputTester
             // The low word of wParam is the virtual-key code.
             int m2 = (int)((long)m.WParam & 0xFFFF);
             bool up = m.Msg == WM_KEYUP || m.Msg == WM_SYSKEYUP;
-            int id = Keys2.FromLegacy(m2, (long)m.LParam);
+            int id = KeyTable.FromLegacy(m2, (long)m.LParam);
             // Print Screen arrives as a key-up only.
             if (m2 == 0x2C /* VK_SNAPSHOT */ && up && !keys.Held.Contains(id))
             {
@@ -438,7 +438,7 @@ namespace LanmeLio.InputTester
                 if (ActiveForm != this) return;
                 rawKeyboardSeen = true;
                 // The break flag marks a key release, so a clear flag means the key went down.
-                KeyEvent(Keys2.FromRaw(p.MakeCode, p.KeyFlags, p.VKey), (p.KeyFlags & KeyBreak) == 0, t);
+                KeyEvent(KeyTable.FromRaw(p.MakeCode, p.KeyFlags, p.VKey), (p.KeyFlags & KeyBreak) == 0, t);
                 return;
             }
             if (!p.IsMouse || demo || ActiveForm != this) return;
@@ -556,10 +556,10 @@ namespace LanmeLio.InputTester
             {
                 s.Total++;
                 if (keys.IsTested(k.Id)) s.Tested++;
-                else s.Untested.Add(Keys2.NameOf(k.Id, labels));
+                else s.Untested.Add(KeyTable.NameOf(k.Id, labels));
             }
             foreach (KeyValuePair<int, KeyStat> kv in keys.Chattering)
-                s.Chatter.Add(new KeyValuePair<string, KeyStat>(Keys2.NameOf(kv.Key, labels), kv.Value));
+                s.Chatter.Add(new KeyValuePair<string, KeyStat>(KeyTable.NameOf(kv.Key, labels), kv.Value));
             s.Extras = keyboard.Extras();
 
             int untested = s.Total - s.Tested;
@@ -714,7 +714,7 @@ namespace LanmeLio.InputTester
 
             if (s.Extras.Count > 0)
             {
-                string names = string.Join(", ", s.Extras.Select(id => Keys2.ExtraName(id)).ToArray()) + ".";
+                string names = string.Join(", ", s.Extras.Select(id => KeyTable.ExtraName(id)).ToArray()) + ".";
                 if (s.Extras.Contains(86) && !iso)
                     names += " Your keyboard has the extra ISO key next to Left Shift: switch the layout to ISO above.";
                 items.Add(new Item(Tone.Info, "Other keys detected", names) { Glyph = "\uE765" });
@@ -858,7 +858,7 @@ namespace LanmeLio.InputTester
             keys = new KeyboardState();
             // Most keys pressed, two skipped, one chattering.
             double t = 1000;
-            KeyLayout sample = Keys2.Build(size, iso, null);
+            KeyLayout sample = KeyTable.Build(size, iso, null);
             // Two keys are left unpressed. The second depends on which of the two ids the sample
             // layout contains.
             int[] skip = { 0x41, sample.Contains(348) ? 348 : 285 };

@@ -55,14 +55,14 @@ namespace LanmeLio.InputTester.Tests
         [InlineData(0xE5, 0, -1)]              // VK_PROCESSKEY is no key
         public void LegacyKeysMapByVirtualKeyAndExtendedBit(int vk, int extended, int id)
         {
-            Assert.Equal(id, Keys2.FromLegacy(vk, (long)extended << 24 | 1));
+            Assert.Equal(id, KeyTable.FromLegacy(vk, (long)extended << 24 | 1));
         }
 
         [Fact]
         public void LegacyShiftSidesComeFromTheScanCode()
         {
-            Assert.Equal(0x36, Keys2.FromLegacy(0x10, 0x36L << 16 | 1));
-            Assert.Equal(0x2A, Keys2.FromLegacy(0x10, 0x2AL << 16 | 1));
+            Assert.Equal(0x36, KeyTable.FromLegacy(0x10, 0x36L << 16 | 1));
+            Assert.Equal(0x2A, KeyTable.FromLegacy(0x10, 0x2AL << 16 | 1));
         }
 
         [Theory]
@@ -75,13 +75,13 @@ namespace LanmeLio.InputTester.Tests
         [InlineData(0x12, 0, 0xFF, -1)]        // vkey 0xFF
         public void RawKeysMapByMakeCodeAndE0(int make, int flags, int vkey, int id)
         {
-            Assert.Equal(id, Keys2.FromRaw(make, flags, vkey));
+            Assert.Equal(id, KeyTable.FromRaw(make, flags, vkey));
         }
 
         [Fact]
         public void BoardsHoldTheirKeys()
         {
-            KeyLayout full = Keys2.Build(BoardSize.Full, false, null), iso = Keys2.Build(BoardSize.Full, true, null);
+            KeyLayout full = KeyTable.Build(BoardSize.Full, false, null), iso = KeyTable.Build(BoardSize.Full, true, null);
             Assert.Equal(104, full.TestableCount);
             Assert.Equal(105, iso.TestableCount);
             Assert.True(iso.Contains(0x56) && !full.Contains(0x56));
@@ -89,16 +89,16 @@ namespace LanmeLio.InputTester.Tests
             Assert.Equal(22.7f, full.Width, 3);
             Assert.Equal(6.35f, full.Height, 3);
             // No two keys of a board overlap.
-            foreach (KeyLayout b in new[] { full, iso, Keys2.Build(BoardSize.Tkl, true, null), Keys2.Build(BoardSize.Laptop, false, null) })
+            foreach (KeyLayout b in new[] { full, iso, KeyTable.Build(BoardSize.Tkl, true, null), KeyTable.Build(BoardSize.Laptop, false, null) })
                 foreach (KeyDef k in b.Keys.Where(k => k.Shape != KeyShape.IsoEnter))
                     Assert.DoesNotContain(b.Keys, o => o != k && o.Shape != KeyShape.IsoEnter && o.X < k.X + k.W - 0.01 && k.X < o.X + o.W - 0.01 && o.Y < k.Y + k.H - 0.01 && k.Y < o.Y + o.H - 0.01);
 
-            KeyLayout laptop = Keys2.Build(BoardSize.Laptop, false, new Dictionary<int, string> { { 0x10, "A" } });
+            KeyLayout laptop = KeyTable.Build(BoardSize.Laptop, false, new Dictionary<int, string> { { 0x10, "A" } });
             Assert.Equal(KeyShape.Fn, laptop.Keys.Single(k => k.Name == "Fn").Shape);
             Assert.DoesNotContain(laptop.Testable, k => k.Shape == KeyShape.Fn);
             Assert.False(laptop.Contains(348) || laptop.Contains(0x4C) || laptop.Contains(0x147));
             Assert.Equal("A", laptop.Keys.Single(k => k.Id == 0x10).Label);
-            Assert.Equal("A", Keys2.NameOf(0x10, new Dictionary<int, string> { { 0x10, "A" } }));
+            Assert.Equal("A", KeyTable.NameOf(0x10, new Dictionary<int, string> { { 0x10, "A" } }));
         }
 
         [Fact]
@@ -108,20 +108,20 @@ namespace LanmeLio.InputTester.Tests
             KeyboardState s = new KeyboardState();
             foreach (int id in new[] { 0x4C, 0x12, 0x120, 0x1A5 }) { s.Down(id, 0); s.Up(id); }
             card.SetState(s);
-            card.SetLayout(Keys2.Build(BoardSize.Tkl, false, null), null);
+            card.SetLayout(KeyTable.Build(BoardSize.Tkl, false, null), null);
             Assert.Equal(new[] { 0x4C, 0x120, 0x1A5 }, card.Extras());
-            Assert.Equal(new[] { "Num 5", "Mute", "Key 0x1A5" }, card.Extras().Select(Keys2.ExtraName));
+            Assert.Equal(new[] { "Num 5", "Mute", "Key 0x1A5" }, card.Extras().Select(KeyTable.ExtraName));
         }
 
         [Fact]
         public void TheLayoutLanguageDecidesIso()
         {
             string lang;
-            Assert.False(Keys2.GuessIso((IntPtr)0x04090409, out lang));
+            Assert.False(KeyTable.GuessIso((IntPtr)0x04090409, out lang));
             Assert.Equal("English (United States)", lang);
-            Assert.True(Keys2.GuessIso((IntPtr)0x08090809, out lang));
+            Assert.True(KeyTable.GuessIso((IntPtr)0x08090809, out lang));
             Assert.Equal("English (United Kingdom)", lang);
-            Assert.True(Keys2.GuessIso((IntPtr)0x04070407, out lang));
+            Assert.True(KeyTable.GuessIso((IntPtr)0x04070407, out lang));
             Assert.StartsWith("German", lang);
         }
     }

@@ -8,7 +8,7 @@ namespace LanmeLio.InputTester
 {
     /// <summary>Key ids, names and boards. An id is the key's set-1 scan code, plus 0x100 for
     /// E0-prefixed keys.</summary>
-    internal static class Keys2
+    internal static class KeyTable
     {
         private const int FnId = 0;
 
@@ -19,7 +19,7 @@ namespace LanmeLio.InputTester
 
         private static void N(int id, string label) { N(id, label, label, label); }
 
-        static Keys2()
+        static KeyTable()
         {
             N(0x01, "Esc", "Esc", "Escape");
             for (int i = 0; i < 10; i++) N(0x3B + i, "F" + (i + 1));

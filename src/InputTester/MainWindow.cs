@@ -71,7 +71,7 @@ namespace LanmeLio.InputTester
             PrivacyText = "Keystrokes, clicks and mouse movement are only shown in this window while it is active. Nothing is logged, saved to disk or sent — there are no global hooks and the app has no network access besides opening lanmelio.com pages in your browser. The laptop model (maker and model name) is only added to those links.";
             InitialSize = new Size(1280, 860);
 
-            AddHeaderButton("Reset", "\uE72C", ButtonKind.Secondary, "Clear all results and start over", Reset);
+            AddHeaderButton("Reset", Glyphs.Refresh, ButtonKind.Secondary, "Clear all results and start over", Reset);
             AddStandardButtons(SitePath);
 
             notice = new NoticeCard(T);
@@ -717,11 +717,11 @@ namespace LanmeLio.InputTester
                 string names = string.Join(", ", s.Extras.Select(id => KeyTable.ExtraName(id)).ToArray()) + ".";
                 if (s.Extras.Contains(86) && !iso)
                     names += " Your keyboard has the extra ISO key next to Left Shift: switch the layout to ISO above.";
-                items.Add(new Item(Tone.Info, "Other keys detected", names) { Glyph = "\uE765" });
+                items.Add(new Item(Tone.Info, "Other keys detected", names) { Glyph = Glyphs.Keyboard });
             }
 
             if (layout.Size == BoardSize.Laptop)
-                items.Add(new Item(Tone.Info, "Fn key", "Fn is handled by the keyboard itself, so no tester can see it. Check it with Fn shortcuts (brightness, volume, Fn Lock)."){ Glyph = "\uE946" });
+                items.Add(new Item(Tone.Info, "Fn key", "Fn is handled by the keyboard itself, so no tester can see it. Check it with Fn shortcuts (brightness, volume, Fn Lock)."){ Glyph = Glyphs.Info });
 
             return items;
         }
@@ -780,7 +780,7 @@ namespace LanmeLio.InputTester
             else items.Add(new Item(Tone.Neutral, "Polling rate not measured", p.SawAbsolute ? "This pointer reports absolute positions (remote desktop, virtual machine or pen)." : "Move the mouse in fast circles over the pad for 2–3 seconds."));
 
             if (info != null && info.IsLaptop)
-                items.Add(new Item(Tone.Info, "Touchpad", "Precision touchpad gestures are handled by Windows. Tap and click inside the mouse box to test clicks; two-finger scrolling counts as the wheel."){ Glyph = "\uEFA5" });
+                items.Add(new Item(Tone.Info, "Touchpad", "Precision touchpad gestures are handled by Windows. Tap and click inside the mouse box to test clicks; two-finger scrolling counts as the wheel."){ Glyph = Glyphs.Touchpad });
 
             return items;
         }
@@ -811,12 +811,12 @@ namespace LanmeLio.InputTester
                     + (type == "mechanical" ? "Mechanical keyboards have replaceable switches and full N-key rollover."
                     : type == "compact" ? "Compact tenkeyless keyboards leave more room for the mouse."
                     : "A wireless keyboard keeps the desk tidy; pick one with a USB receiver for a steady connection."))
-                    .WithAction("See keyboards", "\uE765", () => Links.Open(this, SiteLinks.Go("external-keyboard", SiteLinks.P("type", type))));
+                    .WithAction("See keyboards", Glyphs.Keyboard, () => Links.Open(this, SiteLinks.Go("external-keyboard", SiteLinks.P("type", type))));
                 if (laptop)
                 {
                     Item b = new Item(laptopSwap ? Tone.Bad : Tone.Info, laptopSwap ? "Replace the " + model + " keyboard" : "Testing the built-in keyboard?",
                         "Laptop keyboards are a quick swap on many models. lanmelio.com lists the keyboards that fit " + model + ".")
-                        .WithAction("Find a replacement keyboard", "\uE7BF", () => Links.Open(this, SiteLinks.Go("keyboard", SiteLinks.Machine(info))));
+                        .WithAction("Find a replacement keyboard", Glyphs.Cart, () => Links.Open(this, SiteLinks.Go("keyboard", SiteLinks.Machine(info))));
                     // When the built-in keyboard is the likely culprit, the replacement part is
                     // listed before the external keyboard, and the order is reversed otherwise.
                     if (laptopSwap) { items.Add(b); items.Add(a); } else { items.Add(a); items.Add(b); }
@@ -830,13 +830,13 @@ namespace LanmeLio.InputTester
                     (s.Doubles > 0 ? "A double-clicking switch only gets worse. " : "A skipping wheel makes scrolling unreliable. ")
                     + (type == "gaming" ? "Your mouse polls at " + mouse.Poll.ClassHz + " Hz — a gaming mouse with optical switches keeps that and can't double-click."
                     : "A wireless mouse with a USB receiver is a cheap, reliable replacement."))
-                    .WithAction("Find a new mouse", "\uE962", () => Links.Open(this, SiteLinks.Go("mouse", SiteLinks.P("type", type)))));
+                    .WithAction("Find a new mouse", Glyphs.Mouse, () => Links.Open(this, SiteLinks.Go("mouse", SiteLinks.P("type", type)))));
             }
             if (laptop)
-                items.Add(new Item(Tone.Info, "Touchpad not clicking or jumpy?", "Clean it, update the touchpad driver in Device Manager and test again. If clicks still fail, the touchpad of " + model + " can be replaced."){ Glyph = "\uEFA5" }
-                    .WithAction("Find a replacement touchpad", "\uE7BF", () => Links.Open(this, SiteLinks.Go("touchpad", SiteLinks.Machine(info)))));
-            items.Add(new Item(Tone.Info, "Keyboard & mouse troubleshooting guide", "Cleaning sticky and chattering keys, fixing double-clicking switches, and Bluetooth / 2.4 GHz interference tips."){ Glyph = "\uE897" }
-                .WithAction("Read the guide", "\uE774", () => Links.Open(this, SiteLinks.Go("guide", SiteLinks.P("topic", "keyboard-mouse-test")))));
+                items.Add(new Item(Tone.Info, "Touchpad not clicking or jumpy?", "Clean it, update the touchpad driver in Device Manager and test again. If clicks still fail, the touchpad of " + model + " can be replaced."){ Glyph = Glyphs.Touchpad }
+                    .WithAction("Find a replacement touchpad", Glyphs.Cart, () => Links.Open(this, SiteLinks.Go("touchpad", SiteLinks.Machine(info)))));
+            items.Add(new Item(Tone.Info, "Keyboard & mouse troubleshooting guide", "Cleaning sticky and chattering keys, fixing double-clicking switches, and Bluetooth / 2.4 GHz interference tips."){ Glyph = Glyphs.Help }
+                .WithAction("Read the guide", Glyphs.Globe, () => Links.Open(this, SiteLinks.Go("guide", SiteLinks.P("topic", "keyboard-mouse-test")))));
 
             return items;
         }

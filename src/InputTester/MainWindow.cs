@@ -407,11 +407,11 @@ namespace LanmeLio.InputTester
         private void LegacyKey(ref Message m)
         {
             // The low word of wParam is the virtual-key code.
-            int m2 = (int)((long)m.WParam & 0xFFFF);
+            int vk = (int)((long)m.WParam & 0xFFFF);
             bool up = m.Msg == WM_KEYUP || m.Msg == WM_SYSKEYUP;
-            int id = KeyTable.FromLegacy(m2, (long)m.LParam);
+            int id = KeyTable.FromLegacy(vk, (long)m.LParam);
             // Print Screen arrives as a key-up only.
-            if (m2 == 0x2C /* VK_SNAPSHOT */ && up && !keys.Held.Contains(id))
+            if (vk == 0x2C /* VK_SNAPSHOT */ && up && !keys.Held.Contains(id))
             {
                 KeyEvent(id, true, Clock.Now);
                 KeyEvent(id, false, Clock.Now);

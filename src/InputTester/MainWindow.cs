@@ -864,7 +864,7 @@ namespace LanmeLio.InputTester
             int[] skip = { 0x41, sample.Contains(348) ? 348 : 285 };
             foreach (KeyDef k in sample.Testable)
             {
-                if (Enumerable.Contains(skip, k.Id)) continue;
+                if (skip.Contains(k.Id)) continue;
                 // Each key gets 1 + (Id*7 % 5) presses, between 1 and 5. Id 0x10 gives 112 % 5 =
                 // 2, so 3 presses. Steps of 180 ms keep every gap far above the chatter limit.
                 for (int n = 1 + k.Id * 7 % 5; n > 0; n--) { keys.Down(k.Id, t); keys.Up(k.Id); t += 180; }

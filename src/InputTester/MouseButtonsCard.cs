@@ -102,7 +102,7 @@ namespace LanmeLio.InputTester
                 // The coordinates are signed 16-bit client values, and the short cast keeps points
                 // left of or above the card negative. For example, an lParam whose low word is
                 // 0x0010 and high word is 0xFFF6 gives (16, -10).
-                Point pt = new Point((int)(short)(lp & 0xFFFF), (int)(short)((lp >> 16) & 0xFFFF));
+                Point pt = new Point((short)(lp & 0xFFFF), (short)((lp >> 16) & 0xFFFF));
                 MouseButton b; bool down, up; int xb;
                 switch (msg)
                 {
@@ -229,7 +229,7 @@ namespace LanmeLio.InputTester
             for (int i = 0; i < 5; i++)
             {
                 ButtonStat s = state.Buttons[i]; string mark; Tone tone;
-                if (s.Doubles > 0) { mark = (s.Doubles + " double click" + (s.Doubles == 1 ? "" : "s")); tone = Tone.Bad; }
+                if (s.Doubles > 0) { mark = s.Doubles + " double click" + (s.Doubles == 1 ? "" : "s"); tone = Tone.Bad; }
                 else if (s.Presses > 0) { mark = "OK"; tone = Tone.Good; }
                 else { mark = "Not pressed yet"; tone = Tone.Neutral; }
                 row(MouseState.Names[i] + " button", s.Presses.ToString(), mark, tone);

@@ -715,7 +715,7 @@ namespace LanmeLio.InputTester
             if (s.Extras.Count > 0)
             {
                 string names = string.Join(", ", s.Extras.Select(id => KeyTable.ExtraName(id)).ToArray()) + ".";
-                if (s.Extras.Contains(86) && !iso)
+                if (s.Extras.Contains(0x56) && !iso)
                     names += " Your keyboard has the extra ISO key next to Left Shift: switch the layout to ISO above.";
                 items.Add(new Item(Tone.Info, "Other keys detected", names) { Glyph = Glyphs.Keyboard });
             }
@@ -861,7 +861,7 @@ namespace LanmeLio.InputTester
             KeyLayout sample = KeyTable.Build(size, iso, null);
             // Two keys are left unpressed. The second depends on which of the two ids the sample
             // layout contains.
-            int[] skip = { 0x41, sample.Contains(348) ? 348 : 285 };
+            int[] skip = { 0x41, sample.Contains(0x15C) ? 0x15C : 0x11D };
             foreach (KeyDef k in sample.Testable)
             {
                 if (skip.Contains(k.Id)) continue;

@@ -135,7 +135,7 @@ namespace LanmeLio.Kit
                 col += span;
             }
             content.AutoScrollMinSize = new Size(0, y + rowH + margin);
-            content.ResumeLayout(false);
+            content.ResumeLayout();
         }
 
         /// <summary>Runs work on a background thread and the callback on the UI thread, none once

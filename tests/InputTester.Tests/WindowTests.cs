@@ -86,6 +86,15 @@ namespace LanmeLio.InputTester.Tests
                 Assert.True(keys.IsTested(0x2A));
                 Assert.Empty(keys.Held);
                 Assert.Equal(0x2A, keys.LastKey);
+                // A fast second E is chatter: once the result cards have grown, the scroll range
+                // still reaches the last card.
+                Filter(w, Key(w, 0x100, 0x45));
+                Filter(w, Key(w, 0x101, 0x45));
+                for (DateTime end = DateTime.Now.AddMilliseconds(400); DateTime.Now < end;) Application.DoEvents();
+                ToolsCard last = Get<ToolsCard>(w, "tools");
+                Panel area = (Panel)last.Parent;
+                Assert.Single(keys.Chattering);
+                Assert.True(area.VerticalScroll.Maximum >= last.Bottom - area.AutoScrollPosition.Y);
             }
         }
 

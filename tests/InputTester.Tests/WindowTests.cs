@@ -66,8 +66,13 @@ namespace LanmeLio.InputTester.Tests
             Thread t = new Thread(() => make(d));
             t.Start();
             while (t.IsAlive) Application.DoEvents();
-            for (DateTime end = DateTime.Now.AddMilliseconds(400); DateTime.Now < end;) Application.DoEvents();
+            LetTheTickRun();
             XCloseDisplay(d);
+        }
+
+        private static void LetTheTickRun()
+        {
+            for (DateTime end = DateTime.Now.AddMilliseconds(400); DateTime.Now < end;) Application.DoEvents();
         }
 
         [Fact]
@@ -90,7 +95,7 @@ namespace LanmeLio.InputTester.Tests
                 // still reaches the last card.
                 Filter(w, Key(w, 0x100, 0x45));
                 Filter(w, Key(w, 0x101, 0x45));
-                for (DateTime end = DateTime.Now.AddMilliseconds(400); DateTime.Now < end;) Application.DoEvents();
+                LetTheTickRun();
                 ToolsCard last = Get<ToolsCard>(w, "tools");
                 Panel area = (Panel)last.Parent;
                 Assert.Single(keys.Chattering);
